@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace ZalbeVo;
+
+public partial class App : Application;
