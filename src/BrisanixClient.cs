@@ -10,6 +10,10 @@ internal sealed record ChatTurn(string Role, string Content);
 internal sealed record EngineStatus(bool Online, string Model);
 internal sealed record ChatReply(string Reply, IReadOnlyList<string> Tools);
 
+/// <summary>A failure whose message is shown to the user as it is.</summary>
+internal sealed class BrisanixClientException(string message, Exception? inner = null)
+    : Exception(message, inner);
+
 /// <summary>Small HTTP client for the fixed Brisanix API contract.</summary>
 internal sealed class BrisanixClient : IDisposable
 {
@@ -31,13 +35,13 @@ internal sealed class BrisanixClient : IDisposable
         string message, IReadOnlyList<ChatTurn> history,
         CancellationToken cancellation)
     {
-        using var response = await _http.PostAsJsonAsync(
-            "/api/v1/brisanix/chat", new { message, history }, cancellation);
+        using var response = await ReachAsync(_http.PostAsJsonAsync(
+            "/api/v1/brisanix/chat", new { message, history }, cancellation));
         using var result = await ReadAsync(response, cancellation);
         var data = result.RootElement.GetProperty("data");
         var reply = OptionalText(data, "reply");
         if (string.IsNullOrWhiteSpace(reply))
-            throw new InvalidDataException("Brisanix returned an empty reply.");
+            throw new BrisanixClientException("Brisanix returned an empty reply.");
 
         var tools = new List<string>();
         if (data.TryGetProperty("tool_calls", out var calls) &&
@@ -66,13 +70,18 @@ internal sealed class BrisanixClient : IDisposable
     {
         // 429 is checked before the general failure so the user gets a wait-and-retry message.
         if (response.StatusCode == HttpStatusCode.TooManyRequests)
-            throw new InvalidDataException("Brisanix is receiving too many requests. Wait a moment and try again.");
+            throw new BrisanixClientException("Brisanix is receiving too many requests. Wait a moment and try again.");
         if (!response.IsSuccessStatusCode)
-            throw new InvalidDataException($"Brisanix returned HTTP {(int)response.StatusCode}. Try again shortly.");
+            throw new BrisanixClientException($"Brisanix returned HTTP {(int)response.StatusCode}. Try again shortly.");
 
         // The body is parsed only after a success status. The caller owns and disposes the
         // returned document.
-        var document = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(cancellation));
+        JsonDocument document;
+        try { document = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(cancellation)); }
+        catch (JsonException error)
+        {
+            throw new BrisanixClientException("Brisanix returned an unexpected response.", error);
+        }
         var root = document.RootElement;
         // Callers rely on this check: "data" is always an object when a document is returned.
         if (root.ValueKind != JsonValueKind.Object || !IsTrue(root, "success") ||
@@ -80,9 +89,23 @@ internal sealed class BrisanixClient : IDisposable
         {
             // The document is disposed here because it is never handed to a caller.
             document.Dispose();
-            throw new InvalidDataException("Brisanix returned an unexpected response.");
+            throw new BrisanixClientException("Brisanix returned an unexpected response.");
         }
         return document;
+    }
+
+    /// <summary>
+    /// A chat request that can't reach the service ends in a message for the user, not an
+    /// exception that escapes the window's handler.
+    /// </summary>
+    private static async Task<HttpResponseMessage> ReachAsync(Task<HttpResponseMessage> request)
+    {
+        try { return await request; }
+        catch (HttpRequestException error)
+        {
+            throw new BrisanixClientException(
+                "Could not reach Brisanix. Check your connection and try again.", error);
+        }
     }
 
     private static string? OptionalText(JsonElement element, string name) =>
@@ -96,11 +119,11 @@ internal sealed class BrisanixClient : IDisposable
 
     public BrisanixClient()
     {
-        // Redirects and cookies are off, so requests go only to the fixed site without stored
-        // state.
+        // Redirects and cookies are off, so requests go only to the configured site without stored
+        // state. BRISANIX_SITE replaces Site, for example with a local stand-in of the service.
         _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
         {
-            BaseAddress = new Uri(Site),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRISANIX_SITE") ?? Site),
             Timeout = TimeSpan.FromSeconds(120),
             MaxResponseContentBufferSize = 1024 * 1024
         };

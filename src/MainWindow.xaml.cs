@@ -116,7 +116,7 @@ public partial class MainWindow : Window
             }
         }
         catch (Exception error) when (error is HttpRequestException
-            or OperationCanceledException or JsonException or InvalidDataException)
+            or OperationCanceledException or JsonException or BrisanixClientException)
         {
             if (!_lifetime.IsCancellationRequested)
                 SetAnnouncement(ConnectionText, "Could not verify connection");
@@ -155,7 +155,10 @@ public partial class MainWindow : Window
         SetStatus("Brisanix is checking…");
         try
         {
-            var result = await _client.SendAsync(message, _turn.Token);
+            // The service gets the chat's last 10 exchanges as context.
+            var result = await _client.ChatAsync(message, _replies
+                .Select(reply => new CompletedExchange(reply.Message, reply.Result))
+                .ToChatContext(), _turn.Token);
             // The window may have closed during the await. Closing cancels _lifetime, so controls
             // are left alone.
             if (_lifetime.IsCancellationRequested) return;
