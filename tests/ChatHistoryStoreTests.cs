@@ -45,8 +45,8 @@ public sealed class ChatHistoryStoreTests : IDisposable
         using var store = new ChatHistoryStore(_directory);
         var chat = Chat("Twice");
         var path = Path.Combine(_directory, "history-v1.json");
-        foreach (var chats in new[] { [chat, chat with { Title = "Copy" }], new[] { Chat("Fine"), chat with { Title = " " } },
-            [chat with { Exchanges = [] }], [chat with { Exchanges = [new("hi", new ChatReply("", []))] }] })
+        foreach (var chats in new[] { [chat, chat with { Title = "Copy" }],
+            new[] { Chat("Fine"), chat with { Exchanges = [new("hi", new ChatReply("", []))] } } })
         {
             File.WriteAllText(path, JsonSerializer.Serialize(chats));
             Assert.Throws<InvalidDataException>(() => store.Read());

@@ -8,7 +8,7 @@ public sealed class ChatTurnsTests
     private static readonly SavedChat Newer = ChatHistoryStoreTests.Chat("Budget", minutes: 2);
     private static readonly SavedChat Apples = ChatHistoryStoreTests.Chat("Apples", minutes: 0) with
     {
-        Exchanges = [new("What about PEARS?", new ChatReply("Pears keep well.", []))]
+        Exchanges = [new("What about PEARS?", new ChatReply("They keep well.", []))]
     };
 
     [Fact]
