@@ -61,14 +61,14 @@ internal sealed class ChatHistoryStore : IDisposable
             ? chat
             : chat with { Exchanges = chat.Exchanges.TakeLast(MaxExchanges).ToArray() })
             .ToArray();
-        var completed = false;
+        var stagingExists = false;
         try
         {
             using (var output = new FileStream(_stagingPath, FileMode.CreateNew, FileAccess.Write))
             {
                 // From here the staging file exists, and the finally block deletes it unless the
                 // move succeeds.
-                completed = true;
+                stagingExists = true;
                 JsonSerializer.Serialize(output, bounded);
                 if (output.Length > MaxBytes)
                     throw new InvalidDataException(
@@ -78,11 +78,11 @@ internal sealed class ChatHistoryStore : IDisposable
                 output.Flush(true);
             }
             File.Move(_stagingPath, _path, true);
-            completed = false;
+            stagingExists = false;
         }
         finally
         {
-            if (completed) DeleteStagingFile();
+            if (stagingExists) DeleteStagingFile();
         }
     }
 

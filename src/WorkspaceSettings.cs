@@ -113,7 +113,7 @@ internal sealed class WorkspaceSettingsStore
         // Using the same directory keeps the move a rename, so readers see either the old or the
         // new file whole.
         var working = Path.Combine(_directory, Path.GetRandomFileName());
-        var publishedWorking = false;
+        var workingExists = false;
         try
         {
             using (var file = new FileStream(
@@ -121,18 +121,18 @@ internal sealed class WorkspaceSettingsStore
             {
                 // Set only after CreateNew succeeds, so a file already at this name is never
                 // deleted.
-                publishedWorking = true;
+                workingExists = true;
                 JsonSerializer.Serialize(file, settings);
                 // Contents reach disk before the move publishes them.
                 file.Flush(flushToDisk: true);
             }
 
             File.Move(working, _path, overwrite: true);
-            publishedWorking = false;
+            workingExists = false;
         }
         finally
         {
-            if (publishedWorking)
+            if (workingExists)
             {
                 try
                 {
