@@ -16,12 +16,11 @@ internal sealed record SavedChat(
             chat.Title.Contains(term, StringComparison.OrdinalIgnoreCase) ||
             chat.Exchanges.Any(exchange => exchange.Message.Contains(term, StringComparison.OrdinalIgnoreCase) ||
                 exchange.Result.Reply.Contains(term, StringComparison.OrdinalIgnoreCase)));
-        var sorted = filtered.OrderByDescending(chat => chat.UpdatedAt);
         // Title order breaks ties with the newest first. Any other order is newest first.
         return sortOrder == SavedChatSortOrder.Title
             ? filtered.OrderBy(chat => chat.Title, StringComparer.CurrentCultureIgnoreCase)
                 .ThenByDescending(chat => chat.UpdatedAt).ToList()
-            : sorted.ToList();
+            : filtered.OrderByDescending(chat => chat.UpdatedAt).ToList();
     }
 
     public SavedChat? Rename(string title)
@@ -43,8 +42,8 @@ internal sealed record SavedChat(
 internal static class ChatContext
 {
     public static ChatTurn[] ToChatContext(this IEnumerable<CompletedExchange> exchanges) =>
-        exchanges.TakeLast(10).SelectMany(exchange =>
+        exchanges.TakeLast(10).SelectMany(exchange => new[]
         {
-            return new[] { new ChatTurn("user", exchange.Message), new ChatTurn("assistant", exchange.Result.Reply) };
+            new ChatTurn("user", exchange.Message), new ChatTurn("assistant", exchange.Result.Reply)
         }).ToArray();
 }

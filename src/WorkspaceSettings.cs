@@ -95,7 +95,7 @@ internal sealed class WorkspaceSettingsStore
 
             // Added after the first v1 shape; unknown stored values degrade safely.
             return Enum.IsDefined(settings.SavedChatSort)
-                ? settings with { }
+                ? settings
                 : settings with { SavedChatSort = SavedChatSortOrder.RecentActivity };
         }
         catch (Exception ex) when (
