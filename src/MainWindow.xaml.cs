@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         // Only the last 50 replies are stored. With 60 in memory, the saved chat holds replies 11
         // to 60.
         var converted = new SavedChat(_currentChatId, title, DateTimeOffset.UtcNow,
-            _replies.TakeLast(50).Select(reply => new CompletedExchange(
+            _replies.TakeLast(ChatHistoryStore.MaxExchanges).Select(reply => new CompletedExchange(
                 reply.Message, reply.Result)).ToArray());
         // The current chat goes first and any older copy with the same id is dropped.
         var chats = new List<SavedChat> { converted };
